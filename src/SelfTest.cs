@@ -162,6 +162,19 @@ namespace LanroRa
             Check(!hadErr, "RunInstall with no targets succeeds");
             Check(!File.Exists(Path.Combine(dl2, "LanroRa Dark UI.zip")), "no targets selected -> installs nothing, writes nothing");
 
+            // shaderpacks that cannot be created counts as blocked; after two such targets the run stops
+            List<InstallCore.Hit> blockedHits = new List<InstallCore.Hit>();
+            for (int i = 1; i <= 3; i++)
+            {
+                string b = Path.Combine(root, "blocked" + i);
+                Directory.CreateDirectory(b);
+                File.WriteAllText(Path.Combine(b, "shaderpacks"), "a file, not a folder");
+                blockedHits.Add(new InstallCore.Hit("Blocked" + i, b));
+            }
+            List<string> blockedLog = InstallCore.RunInstall(src, blockedHits, dl2, false, false, false, false, out hadErr);
+            Check(hadErr && blockedLog.Contains("! Stopped early - Windows is blocking writes.") && !blockedLog.Contains("> Blocked3"),
+                  "two blocked targets stop the run before the third is attempted");
+
             try { Directory.Delete(root, true); } catch {}
             Console.WriteLine();
             Console.WriteLine(failures == 0 ? "SELFTEST PASS" : "SELFTEST FAIL (" + failures + ")");

@@ -103,7 +103,7 @@ namespace LanroRa
             }
             else
             {
-                msg += "Could not write into that folder. Fully quit Minecraft and your " +
+                msg += "BLOCKED BY WINDOWS - Could not write into that folder. Fully quit Minecraft and your " +
                        "launcher, then run this again.";
             }
             msg += "  ||  Only if EVERY copy in this run failed does that suggest Windows " +

@@ -265,8 +265,7 @@ namespace LanroRa
                 // Both a plain zip and one turned off by renaming it to .zip.disabled.
                 if (!low.EndsWith(".zip") && !low.EndsWith(".zip.disabled")) continue;
                 // Matches any spelling this installer has used, including old install hint files.
-                bool ours = low.StartsWith("lanrora") || low.StartsWith("lanrora") ||
-                            low.StartsWith("lanrora") ||
+                bool ours = low.StartsWith("lanrora") ||
                             low.StartsWith("use lanrora installer") ||
                             low.StartsWith("use the installer");
                 if (!ours) continue;

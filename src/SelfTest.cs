@@ -20,7 +20,7 @@ namespace LanroRa
 
         public static int Run()
         {
-            string root = Path.Combine(Path.GetTempPath(), "pelrinex-selftest-" + Guid.NewGuid().ToString("N"));
+            string root = Path.Combine(Path.GetTempPath(), "lanrora-selftest-" + Guid.NewGuid().ToString("N"));
             string src = Path.Combine(root, "src");
             Directory.CreateDirectory(src);
 
@@ -57,13 +57,13 @@ namespace LanroRa
             InstallCore.RunInstall(src, hits, downloads, true, true, false, false, out hadErr);
             Check(!hadErr, "RunInstall reports success");
             Check(File.Exists(Path.Combine(sp, "LanroRa.zip")), "shaderpack installed under the canonical name");
-            Check(!File.Exists(Path.Combine(sp, "LanroRa_4.1.zip")), "old PELRINEX shaderpack removed");
+            Check(!File.Exists(Path.Combine(sp, "LanroRa_4.1.zip")), "old LanroRa shaderpack removed");
             Check(!File.Exists(Path.Combine(sp, "Use LanroRa Installer.zip")), "placeholder pack removed");
             Check(File.Exists(Path.Combine(sp, "DapperSkies.zip")), "unrelated shaderpack left alone");
-            int pelrinexCount = 0;
+            int lanroraCount = 0;
             foreach (string f in Directory.GetFiles(sp))
-                if (Path.GetFileName(f).ToLowerInvariant().StartsWith("lanrora")) pelrinexCount++;
-            Check(pelrinexCount == 1, "exactly ONE PELRINEX entry in the shader list (got " + pelrinexCount + ")");
+                if (Path.GetFileName(f).ToLowerInvariant().StartsWith("lanrora")) lanroraCount++;
+            Check(lanroraCount == 1, "exactly ONE LanroRa entry in the shader list (got " + lanroraCount + ")");
             Check(File.Exists(Path.Combine(appdata, ".minecraft", "resourcepacks", "LanroRa Dark UI.zip")), "Dark UI installed into resourcepacks");
             Check(!File.Exists(Path.Combine(appdata, ".minecraft", "resourcepacks", "LanroRa Animations.zip")), "no Animations pack is ever written");
             Check(!File.Exists(Path.Combine(downloads, "LanroRa.zip")), "nothing is written to Downloads (no dropper behaviour)");
@@ -116,7 +116,7 @@ namespace LanroRa
             Check(File.Exists(Path.Combine(optOffRoot, "shaderpacks", "LanroRa.zip")),
                   "shaderpack still installs with Dark UI off");
 
-            // older PELRINEX build for a DIFFERENT MC version: removed, with a backup copy when backup is on
+            // older LanroRa build for a DIFFERENT MC version: removed, with a backup copy when backup is on
             string backupRoot = Path.Combine(root, "backup");
             string backupPacks = Path.Combine(backupRoot, "shaderpacks");
             Directory.CreateDirectory(backupPacks);
@@ -124,7 +124,7 @@ namespace LanroRa
             List<InstallCore.Hit> bHits = new List<InstallCore.Hit> { new InstallCore.Hit("Test2", backupRoot) };
             InstallCore.RunInstall(src, bHits, downloads, true, false, true, false, out eOpt);
             Check(File.Exists(Path.Combine(backupPacks, "old-packs-backup", "LanroRa 1.16-1.19.zip")), "backup option keeps a copy of the replaced pack");
-            Check(!File.Exists(Path.Combine(backupPacks, "LanroRa 1.16-1.19.zip")), "older PELRINEX build for another MC version is auto-removed");
+            Check(!File.Exists(Path.Combine(backupPacks, "LanroRa 1.16-1.19.zip")), "older LanroRa build for another MC version is auto-removed");
 
             // spare copy option
             string dl3 = Path.Combine(root, "Downloads3");

@@ -79,7 +79,7 @@ namespace LanroRa
                 ForeColor = ColAccent2, Font = new Font("Segoe UI", 9.5f) });
 
             string[] names = { "Welcome", "Choose & options", "Finish" };
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < stepLabels.Length; i++)
             {
                 int y = 168 + i * 46;
                 stepLabels[i] = new Label { Text = "  " + (i + 1) + ".   " + names[i], Location = new Point(0, y),
@@ -97,7 +97,7 @@ namespace LanroRa
 
         void PaintSteps()
         {
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < stepLabels.Length; i++)
             {
                 bool current = i == page;
                 bool done = i < page;
@@ -285,9 +285,8 @@ namespace LanroRa
 
         CheckBox Opt(string text, int y, bool on)
         {
-            var cb = new CheckBox { Text = text, Location = new Point(18, y), Size = new Size(556, 24),
+            return new CheckBox { Text = text, Location = new Point(18, y), Size = new Size(556, 24),
                 ForeColor = ColText, Checked = on, Cursor = Cursors.Hand };
-            return cb;
         }
 
         void PageInstall()
@@ -306,9 +305,9 @@ namespace LanroRa
             add("source: " + baseDir, ColMuted);
             add("running as: " + (InstallCore.IsAdmin() ? "administrator" : "normal user"), ColMuted);
             add("", ColText);
-            bool anyFail, blocked;
+            bool anyFail;
             var lines = InstallCore.RunInstall(baseDir, selected, downloads, optClean, optDark, false, optSpare, out anyFail);
-            blocked = false;
+            bool blocked = false;
             foreach (var l in lines)
             {
                 if (l.Contains("BLOCKED BY WINDOWS")) blocked = true;
